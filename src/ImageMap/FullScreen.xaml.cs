@@ -52,12 +52,12 @@ namespace ImageMap
 						// Forces layout so the viewport reflects the new border size before
 						// scrolling.
 						UpdateLayout();
-						sv.ScrollToVerticalOffset((_imageSize.Height - sv.ViewportHeight) / 2);
+						sv.ScrollToVerticalOffset((_imageSize.Height * Scale - sv.ViewportHeight) / 2);
 						break;
 					case ZoomState.FitHeight:
 						Scale = sv.ActualHeight / _imageSize.Height;
 						UpdateLayout();
-						sv.ScrollToHorizontalOffset((_imageSize.Width - sv.ViewportWidth) / 2);
+						sv.ScrollToHorizontalOffset((_imageSize.Width * Scale - sv.ViewportWidth) / 2);
 						break;
 
 					default:

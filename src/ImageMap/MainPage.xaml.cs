@@ -524,7 +524,7 @@ namespace ImageMap
             }
             else
             {
-                from = getDate(From);
+                from = getDate(From).AddDays(-1);
                 to = getDate(To);
             }
 
@@ -556,8 +556,8 @@ namespace ImageMap
         {
             DateTime ret = picker.Value.Value;
             // Moves the picked day to midnight at the start of the next day; e.g. 5 March becomes
-            // 6 March 00:00:00. The To date then includes the whole picked day. The From date is
-            // shifted the same way, so From covers only the days after the picked one.
+            // 6 March 00:00:00. The To date then includes the whole picked day; the caller steps
+            // the From date back one day, so From starts at 00:00 of its picked day.
             return new DateTime(ret.Year, ret.Month, ret.Day, 23, 59, 59) + TimeSpan.FromSeconds(1);
         }
 
