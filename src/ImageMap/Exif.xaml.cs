@@ -296,7 +296,7 @@ namespace ImageMap
                                     GeoCoordinateWatcher watcher = (watcherObject as GeoCoordinateWatcher);
                                     switch (status.Status)
                                     {
-                                        case GeoPositionStatus.Ready:
+                                        case GeoPositionStatus.Disabled:
                                             // Watcher events may arrive off the UI thread, so all
                                             // UI changes are sent through the dispatcher.
                                             Deployment.Current.Dispatcher.BeginInvoke(delegate()
@@ -307,14 +307,14 @@ namespace ImageMap
                                             });
                                             break;
 
-                                        case GeoPositionStatus.NoData:
+                                        case GeoPositionStatus.Initializing:
                                             Deployment.Current.Dispatcher.BeginInvoke(delegate()
                                             {
                                                 SearchStatus.Text = AppResources.GPSInit;
                                             });
                                             break;
 
-                                        case GeoPositionStatus.Disabled:
+                                        case GeoPositionStatus.NoData:
                                             Deployment.Current.Dispatcher.BeginInvoke(delegate()
                                             {
                                                 SearchStatus.Text = AppResources.PoorSignal;
@@ -322,7 +322,7 @@ namespace ImageMap
                                             });
                                             break;
 
-                                        case GeoPositionStatus.Initializing:
+                                        case GeoPositionStatus.Ready:
                                             Deployment.Current.Dispatcher.BeginInvoke(delegate()
                                             {
                                                 ClearMap();
