@@ -76,9 +76,11 @@ namespace ExifLibrary
             if (byteOrder != BitConverterEx.SystemByteOrder)
             {
                 // Each element of baseLength bytes is reversed in place so Data ends up in system
-                // byte order. For inline values shorter than 4 bytes, the trailing padding is left
-                // as is.
-                for (uint i = 0; i < count; i++)
+                // byte order; a rational's numerator and denominator are reversed each. For inline
+                // values shorter than 4 bytes, the trailing padding is left as is.
+                if (type == (ushort)ExifTagType.Rational || type == (ushort)ExifTagType.SRational)
+                    baseLength = 4;
+                for (uint i = 0; i < length / baseLength; i++)
                 {
                     byte[] swapBuffer = new byte[baseLength];
                     Array.Copy(valueOrOffset, (int)(i * baseLength), swapBuffer, 0, (int)baseLength);

@@ -97,14 +97,13 @@ namespace GPSCalculator
                         ((double)value).ToString(DegreeFormat + ".0000", CultureInfo.InvariantCulture));
                     break;
                 // For example, 12.5 becomes "N 12° 30.0000'". The direction comes from the sign,
-                // and the magnitude is used.
+                // and the magnitude is used. The total minutes are rounded to the 4 printed
+                // decimals before the split, so 10.99999999 prints 11° 00.0000', not 10° 60.0000'.
                 case GPSLocation.EntryType.DDDMMMMMM:
                     {
-                        value = Math.Abs(value);
-                        double intpart = Math.Floor(value);
-
-                        double minutes_pre = (value - intpart);
-                        double minutes = minutes_pre * 60;
+                        value = Math.Round(Math.Abs(value) * 60, 4, MidpointRounding.AwayFromZero);
+                        double intpart = Math.Floor(value / 60);
+                        double minutes = value % 60;
 
                         output = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}{1}° {2}'",
                             s,
@@ -114,18 +113,16 @@ namespace GPSCalculator
                             );
                         break;
                     }
-                // For example, 12.5125 gives 12 degrees, 30.75 minutes floored to 30, and 0.75 ×
-                // 60 = 45 seconds, printed as "12° 30' 45\"". "00.####" rounds floating remainders
-                // such as 44.99999 to 45.
+                // For example, 12.5125 is 45045 seconds: 12 degrees, 30 minutes and 45 seconds,
+                // printed as "12° 30' 45\"". The total seconds are rounded to the 4 printed decimals
+                // before the split, so a remainder such as 59.99999" carries into the minutes: 33.3
+                // prints 33° 18' 00", not 17' 60".
                 case GPSLocation.EntryType.DDDMMSS:
                     {
-                        value = Math.Abs(value);
-                        double intpart = Math.Floor(value);
-
-                        double minutes_pre = (value - intpart);
-                        double minutes = Math.Floor(minutes_pre * 60);
-                        double seconds_pre = ((minutes_pre * 60) - minutes);
-                        double seconds = seconds_pre * 60;
+                        value = Math.Round(Math.Abs(value) * 3600, 4, MidpointRounding.AwayFromZero);
+                        double intpart = Math.Floor(value / 3600);
+                        double minutes = Math.Floor(value / 60) % 60;
+                        double seconds = value % 60;
 
                         output = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}{1}° {2}' {3}\"",
                             s,
