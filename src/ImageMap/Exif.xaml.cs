@@ -763,7 +763,7 @@ namespace ImageMap
         /// </summary>
         public static bool IsValidLocation(ExifLib.JpegInfo info)
         {
-            return ((info.GpsLatitudeRef != ExifLib.JpegInfo.GpsLatitudeRefEnum.Unknown) && (info.GpsLongitudeRef != ExifLib.JpegInfo.GpsLongitudeRefEnum.Unknown) && ((info.GpsLatitude[0] != 0 || info.GpsLatitude[1] != 0 || info.GpsLatitude[2] != 0) && ((info.GpsLongitude[0] != 0 || info.GpsLongitude[1] != 0 || info.GpsLongitude[2] != 0))));
+            return ((info.GpsLatitudeRef != ExifLib.ExifGpsLatitudeRef.Unknown) && (info.GpsLongitudeRef != ExifLib.ExifGpsLongitudeRef.Unknown) && ((info.GpsLatitude[0] != 0 || info.GpsLatitude[1] != 0 || info.GpsLatitude[2] != 0) && ((info.GpsLongitude[0] != 0 || info.GpsLongitude[1] != 0 || info.GpsLongitude[2] != 0))));
         }
 
         private void setMode(MapMode mode)

@@ -13,21 +13,6 @@ namespace ImageMap
 {
     public partial class Settings : PhoneApplicationPage
     {
-        public Settings()
-        {
-            InitializeComponent();
-        }
-
-        // When page is navigated to fill the controls from the stored settings
-        protected override void OnNavigatedTo(NavigationEventArgs e)
-        {
-            // The controls are refilled on every navigation, so returning to the page shows the
-            // current model.
-            base.OnNavigatedTo(e);
-
-            ApplicationSettings.Instance.UpdatePageFromData(this);
-        }
-
         private void OverlayView_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
         }

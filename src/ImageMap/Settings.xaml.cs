@@ -53,6 +53,7 @@ namespace ImageMap
 
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
+            base.OnNavigatedTo(e);
             if (_isNewPageInstance)
             {
                 ApplicationSettings.Instance.UpdatePageFromData(this);
