@@ -52,7 +52,7 @@ namespace Tests
         {
             ApplicationSettings.instance = null;
             ApplicationCache.instance = null;
-            Phone = new PhoneHost.Phone(Output);
+            Phone = new PhoneHost.Phone(Output) { QuietMilliseconds = 100 };
             Phone.Start();
             return Phone;
         }

@@ -50,7 +50,9 @@ namespace PhoneHost
 
         // Runs queued work until nothing arrives for a while and no splash screen is up, as a user would wait
         // (the app's worker threads post their results here).
-        public void Pump(int quietMilliseconds = 700)
+        public int QuietMilliseconds { get; set; } = 700;
+
+        public void Pump()
         {
             var dispatcher = Deployment.Current.Dispatcher;
             DateTime limit = DateTime.UtcNow.AddMinutes(1);
@@ -58,7 +60,7 @@ namespace PhoneHost
             {
                 try
                 {
-                    if (!dispatcher.WaitAndRun(TimeSpan.FromMilliseconds(quietMilliseconds))
+                    if (!dispatcher.WaitAndRun(TimeSpan.FromMilliseconds(QuietMilliseconds))
                         && !Popup.OpenPopups.Any(p => p.Child is ImageMap.PopupSplash))
                         break;
                 }
@@ -93,10 +95,11 @@ namespace PhoneHost
                 {
                     case "screen": break;
                     case "tap": Tap(rest); break;
+                    case "doubletap": { var t = Find(rest.Trim()); t.RaiseDoubleTap(Centre(t)); break; }
                     case "type": Type(rest); break;
                     case "select": Select(rest); break;
-                    case "appbar": Click(((IList)Page.ApplicationBar.Buttons)[int.Parse(rest)]); break;
-                    case "menu": Click(((IList)Page.ApplicationBar.MenuItems)[int.Parse(rest)]); break;
+                    case "appbar": Click(Entry((IList)Page.ApplicationBar.Buttons, rest)); break;
+                    case "menu": Click(Entry((IList)Page.ApplicationBar.MenuItems, rest)); break;
                     case "back":
                         if (!App.RootFrame.PressBackKey())
                             Quit();
@@ -106,6 +109,11 @@ namespace PhoneHost
                     case "quit": Quit(); return false;
                     default: _out.WriteLine("Unknown action: " + w[0]); return Running;
                 }
+            }
+            catch (HostError e)
+            {
+                _out.WriteLine("Error: " + e.Message);
+                return Running;
             }
             catch (Exception e)
             {
@@ -129,7 +137,7 @@ namespace PhoneHost
         IEnumerable<DependencyObject> Roots()
         {
             yield return Page;
-            foreach (Popup p in Popup.OpenPopups.ToList())
+            foreach (Popup p in Popup.OpenPopups.Where(p => p.Parent == null).ToList())
                 yield return p;
         }
 
@@ -147,12 +155,14 @@ namespace PhoneHost
                 foreach (var d in Descendants(root))
                     if (d is FrameworkElement fe && fe.Name == name)
                         return fe;
-            throw new ArgumentException("No element named " + name);
+            throw new HostError("No element named " + name);
         }
 
         // The N-th pin of a map (over its layers), item of a list, or child of a panel.
         static DependencyObject Item(FrameworkElement e, int n)
         {
+            if (n < 0 || n >= (e is Map m ? Pins(m).Count() : Math.Max(VisualTreeHelper.GetChildrenCount(e), (e as ItemsControl)?.Items.Count ?? 0)))
+                throw new HostError("No item " + n + " in " + e.Name);
             if (e is Map map)
                 return Pins(map).ElementAt(n);
             if (e is ItemsControl list && list.Items.Count > n && VisualTreeHelper.GetChildrenCount(list) <= n)
@@ -174,7 +184,7 @@ namespace PhoneHost
 
         static string Label(DependencyObject d)
         {
-            foreach (string p in new[] { "Text", "Content", "Header" })
+            foreach (string p in new[] { "Text", "Content", "Header", "Title" })
             {
                 object v = d.GetType().GetProperty(p)?.GetValue(d);
                 if (v is string || v is ValueType)
@@ -187,10 +197,17 @@ namespace PhoneHost
         {
             string[] a = args.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             DependencyObject target = Find(a[0]);
+            if (a.Length == 2 && a[1].Contains(','))
+            {
+                // A point X,Y in the element (e.g. a spot on a map).
+                double[] xy = a[1].Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                ((UIElement)target).RaiseTap(new Point(xy[0], xy[1]));
+                return;
+            }
             if (a.Length > 1)
             {
                 var owner = (FrameworkElement)target;
-                int n = int.Parse(a[1]);
+                int n = Number(a[1]);
                 if (owner is Selector selector && a.Length == 2)
                 {
                     // Tapping a list item selects it, as the phone does.
@@ -199,7 +216,7 @@ namespace PhoneHost
                 }
                 target = Item(owner, n);
                 if (a.Length > 2)
-                    target = Descendants(target).First(d => Label(d) == a[2]);
+                    target = Descendants(target).FirstOrDefault(d => Label(d) == a[2] || d.GetType().Name == a[2]) ?? throw new HostError("No " + a[2] + " in item " + n);
             }
             Click(target);
         }
@@ -221,12 +238,18 @@ namespace PhoneHost
         void Type(string args)
         {
             string[] a = args.Split(' ', 3);
+            if (a.Length == 2 && Find(a[0]) is DatePicker date)
+            {
+                date.Value = DateTime.TryParseExact(a[1], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime day) ? day : throw new HostError("Not a date: " + a[1]);
+                return;
+            }
             TextBox box;
             string text;
-            if (a.Length == 3 && int.TryParse(a[1], out int n))
+            if (a.Length >= 2 && !(Find(a[0]) is TextBox) && int.TryParse(a[1], out int n))
             {
-                box = Descendants(Item(Find(a[0]), n)).OfType<TextBox>().First();
-                text = a[2];
+                // `type NAME N` alone empties the text box of item N.
+                box = Descendants(Item(Find(a[0]), n)).OfType<TextBox>().FirstOrDefault() ?? throw new HostError("No text box in item " + n);
+                text = a.Length == 3 ? a[2] : "";
             }
             else
             {
@@ -254,7 +277,26 @@ namespace PhoneHost
         {
             string[] a = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             FrameworkElement e = Find(a[0]);
-            e.GetType().GetProperty("SelectedIndex").SetValue(e, int.Parse(a[1]));
+            if (e is RangeBase range)
+                range.Value = Number(a[1]);
+            else
+            {
+                int n = Number(a[1]);
+                if (e is ItemsControl list && (n < -1 || n >= list.Items.Count))
+                    throw new HostError("No item " + n + " in " + e.Name);
+                e.GetType().GetProperty("SelectedIndex").SetValue(e, n);
+            }
+        }
+
+        static int Number(string text)
+        {
+            return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : throw new HostError("Not a number: " + text);
+        }
+
+        static object Entry(IList list, string index)
+        {
+            int n = Number(index.Trim());
+            return n >= 0 && n < list.Count ? list[n] : throw new HostError("No entry " + n);
         }
 
         public void PrintScreen()
@@ -284,7 +326,7 @@ namespace PhoneHost
             string line = Describe(d);
             if (line != null)
                 _out.WriteLine(new string(' ', 2 * depth++) + line);
-            if (d is UIElement u && u.Visibility == Visibility.Collapsed)
+            if ((d is UIElement u && u.Visibility == Visibility.Collapsed) || (d is Popup p && !p.IsOpen))
                 return;
             if (d is Map map)
             {
@@ -309,13 +351,13 @@ namespace PhoneHost
         {
             var fe = d as FrameworkElement;
             string label = Label(d);
-            if (fe == null || (string.IsNullOrEmpty(fe.Name) && label == null))
+            if (fe == null || (string.IsNullOrEmpty(fe.Name) && label == null && !(d is ToggleButton)))
                 return null;
             var s = new StringBuilder(string.IsNullOrEmpty(fe.Name) ? "-" : fe.Name);
             s.Append(' ').Append(d.GetType().Name);
             if (label != null)
                 s.Append(" \"").Append(label.Replace("\r", "").Replace("\n", "\\n")).Append('"');
-            foreach (string p in new[] { "IsChecked", "SelectedIndex", "Value", "Title" })
+            foreach (string p in new[] { "IsChecked", "SelectedIndex", "Value", "IsFrozen" })
             {
                 object v = d.GetType().GetProperty(p)?.GetValue(d);
                 if (v != null && (v is string || v is ValueType))
@@ -323,6 +365,10 @@ namespace PhoneHost
             }
             if (d is ItemsControl items)
                 s.Append(" items=").Append(items.Items.Count);
+            if (d is WebBrowser web)
+                s.Append(web.Source != null ? " Source=" + web.Source : web.Html != null ? " Html=" + web.Html : "");
+            if (d is ScrollViewer sv && sv.Content is FrameworkElement content)
+                s.Append(FormattableString.Invariant($" Offset={sv.HorizontalOffset:0.##},{sv.VerticalOffset:0.##} Extent={content.ActualWidth:0.##}x{content.ActualHeight:0.##}"));
             if (d is Map map)
             {
                 GeoPoint(map.Center, out string c);
@@ -332,7 +378,17 @@ namespace PhoneHost
                 s.Append(" (disabled)");
             if (fe.Visibility == Visibility.Collapsed)
                 s.Append(" (collapsed)");
+            if (d is Popup popup && !popup.IsOpen)
+                s.Append(" (closed)");
             return s.ToString();
+        }
+    }
+
+    // A user action the screen can't carry out (no such element, item or number): reported, not an app crash.
+    public class HostError : Exception
+    {
+        public HostError(string message) : base(message)
+        {
         }
     }
 
@@ -355,10 +411,15 @@ namespace PhoneHost
                 }
             }
             var phone = new Phone(Console.Out);
+            // Piped answers before any other action are for the message boxes of the start.
+            string line = null;
+            while (Console.IsInputRedirected && (line = Console.ReadLine()) != null && line.Trim().StartsWith("answer "))
+                phone.Run(line);
             phone.Start();
             if (phone.Running)
                 phone.PrintScreen();
-            string line;
+            if (line != null && phone.Running)
+                phone.Run(line);
             while (phone.Running && (line = Console.ReadLine()) != null)
                 phone.Run(line);
             phone.Quit();

@@ -123,8 +123,13 @@ namespace Microsoft.Live
         {
             Run(() =>
             {
-                string file = Path.Combine(FullPath(path, true), CheckName(fileName));
-                using (FileStream output = new FileStream(file, overwrite ? FileMode.Create : FileMode.CreateNew))
+                string dir = FullPath(path, true), file = Existing(dir, CheckName(fileName));
+                if (file != null && (!overwrite || Directory.Exists(file)))
+                {
+                    throw new IOException("An item named " + fileName + " already exists.");
+                }
+                file = file ?? Path.Combine(dir, fileName);
+                using (FileStream output = new FileStream(file, FileMode.Create))
                 {
                     inputStream.CopyTo(output);
                 }
@@ -137,17 +142,17 @@ namespace Microsoft.Live
         {
             Run(() =>
             {
-                string old = FullPath(path, null);
-                string renamed = Path.Combine(Path.GetDirectoryName(old), CheckName((string)body["name"]));
-                if (File.Exists(renamed) || Directory.Exists(renamed))
+                string old = FullPath(path, null), dir = Path.GetDirectoryName(old), other = Existing(dir, CheckName((string)body["name"]));
+                string renamed = Path.Combine(dir, (string)body["name"]);
+                if (other != null && other != old)
                 {
                     throw new IOException("An item named " + body["name"] + " already exists.");
                 }
-                if (Directory.Exists(old))
+                if (renamed != old && Directory.Exists(old))
                 {
                     Directory.Move(old, renamed);
                 }
-                else
+                else if (renamed != old)
                 {
                     File.Move(old, renamed);
                 }
@@ -160,8 +165,8 @@ namespace Microsoft.Live
         {
             Run(() =>
             {
-                string dir = Path.Combine(FullPath(path, true), CheckName((string)body["name"]));
-                if (File.Exists(dir) || Directory.Exists(dir))
+                string parent = FullPath(path, true), dir = Path.Combine(parent, CheckName((string)body["name"]));
+                if (Existing(parent, (string)body["name"]) != null)
                 {
                     throw new IOException("An item named " + body["name"] + " already exists.");
                 }
@@ -214,6 +219,12 @@ namespace Microsoft.Live
             return name;
         }
 
+        // The service's names ignore case: the item of that name in dir, else null.
+        private static string Existing(string dir, string name)
+        {
+            return Directory.EnumerateFileSystemEntries(dir).FirstOrDefault(e => string.Equals(Path.GetFileName(e), name, StringComparison.OrdinalIgnoreCase));
+        }
+
         // The full path of an id that must exist: a folder (true), a file (false) or either (null); the root can't be renamed or deleted.
         private static string FullPath(string id, bool? folder)
         {
@@ -235,12 +246,12 @@ namespace Microsoft.Live
             return full;
         }
 
-        // An item as the service describes it: id, name, description, link, type ("folder", "photo" for JPEGs, "file") and a photo's images.
+        // An item as the service describes it: id, name, description, link, type ("folder", "photo" for pictures, "file") and a photo's images.
         private static IDictionary<string, object> Item(string full)
         {
             string name = Path.GetFileName(full);
             string ext = Path.GetExtension(name).ToLowerInvariant();
-            string type = Directory.Exists(full) ? "folder" : ext == ".jpg" || ext == ".jpeg" ? "photo" : "file";
+            string type = Directory.Exists(full) ? "folder" : new[] { ".jpg", ".jpeg", ".png", ".gif", ".bmp" }.Contains(ext) ? "photo" : "file";
             Dictionary<string, object> item = new Dictionary<string, object>()
             {
                 { "id", Path.GetRelativePath(Path.GetFullPath(Folder), full).Replace(Path.DirectorySeparatorChar, '/') },

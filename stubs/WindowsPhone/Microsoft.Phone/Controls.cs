@@ -1,5 +1,6 @@
 // Stand-in for Microsoft.Phone.Controls (no rendering): page orientations, Pivot, PivotItem and a WebBrowser without network.
 using System;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 
@@ -18,11 +19,18 @@ namespace Microsoft.Phone.Controls
         Landscape
     }
 
-    // Shows its first item once loaded (raising SelectionChanged, after the page's fields are set).
+    // Shows its first item once loaded (raising SelectionChanged, after the page's fields are set); only the shown item's content is loaded.
     public class Pivot : Selector
     {
         public Pivot()
         {
+            SelectionChanged += (sender, e) =>
+            {
+                if (IsLoaded && SelectedItem is PivotItem p)
+                {
+                    (p.Content as FrameworkElement)?.RaiseLoaded();
+                }
+            };
             Loaded += (sender, e) =>
             {
                 if (SelectedIndex < 0 && Items.Count > 0)
@@ -38,6 +46,11 @@ namespace Microsoft.Phone.Controls
     public class PivotItem : ContentControl
     {
         public object Header { get; set; }
+
+        internal override bool LoadsChildren
+        {
+            get { return !(Parent is Pivot p) || p.SelectedItem == this; }
+        }
     }
 
     // Keeps what it was told to show; loads nothing.

@@ -136,6 +136,17 @@ namespace Microsoft.Phone.Controls.Maps
             get { return double.IsNaN(Height) ? 800 : Height; }
         }
 
+        // The element's size is the view's (taps are placed on it).
+        public override double ActualWidth
+        {
+            get { return ViewWidth; }
+        }
+
+        public override double ActualHeight
+        {
+            get { return ViewHeight; }
+        }
+
         public void SetView(GeoCoordinate center, double zoomLevel)
         {
             Center = center;
@@ -249,8 +260,19 @@ namespace Microsoft.Phone.Controls.Maps
         }
     }
 
+    // A pin has a body to tap even without Width/Height (no text is measured: a fixed 48 x 48 box).
     public class Pushpin : ContentControl
     {
         public GeoCoordinate Location { get; set; }
+
+        public override double ActualWidth
+        {
+            get { return double.IsNaN(Width) ? 48 : Width; }
+        }
+
+        public override double ActualHeight
+        {
+            get { return double.IsNaN(Height) ? 48 : Height; }
+        }
     }
 }

@@ -27,9 +27,11 @@ namespace Microsoft.Phone.Tasks
 
         public string Subject { get; set; }
 
+        public string Body { get; set; }
+
         public void Show()
         {
-            Launcher.Print("EmailComposeTask To=" + To + " Subject=" + Subject);
+            Launcher.Print("EmailComposeTask To=" + To + " Subject=" + Subject + (Body == null ? "" : " Body=" + Body));
         }
     }
 

@@ -261,8 +261,18 @@ namespace System.Windows.Controls
     {
         public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; } = ScrollBarVisibility.Disabled;
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; } = ScrollBarVisibility.Visible;
-        public double HorizontalOffset { get; private set; }
-        public double VerticalOffset { get; private set; }
+        private double horizontal, vertical;
+
+        // Layout keeps the offsets within the content's extent (e.g. after the content shrinks).
+        public double HorizontalOffset
+        {
+            get { return Math.Max(0, Math.Min(horizontal, (Content is FrameworkElement fe ? fe.ActualWidth : 0) - ViewportWidth)); }
+        }
+
+        public double VerticalOffset
+        {
+            get { return Math.Max(0, Math.Min(vertical, (Content is FrameworkElement fe ? fe.ActualHeight : 0) - ViewportHeight)); }
+        }
 
         public double ViewportWidth
         {
@@ -282,14 +292,14 @@ namespace System.Windows.Controls
 
         public void ScrollToHorizontalOffset(double offset)
         {
-            double extent = Content is FrameworkElement fe ? fe.ActualWidth : 0;
-            HorizontalOffset = Math.Max(0, Math.Min(offset, extent - ViewportWidth));
+            horizontal = offset;
+            horizontal = HorizontalOffset;
         }
 
         public void ScrollToVerticalOffset(double offset)
         {
-            double extent = Content is FrameworkElement fe ? fe.ActualHeight : 0;
-            VerticalOffset = Math.Max(0, Math.Min(offset, extent - ViewportHeight));
+            vertical = offset;
+            vertical = VerticalOffset;
         }
     }
 

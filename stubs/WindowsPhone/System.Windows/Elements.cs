@@ -256,6 +256,11 @@ namespace System.Windows
             get { return true; }
         }
 
+        // Before its children load (an ItemsControl makes its containers here).
+        internal virtual void OnLoading()
+        {
+        }
+
         // Host: raises Loaded on the descendants, then on this element (once per element until it is removed).
         public void RaiseLoaded()
         {
@@ -264,6 +269,7 @@ namespace System.Windows
                 return;
             }
             IsLoaded = true;
+            OnLoading();
             if (LoadsChildren)
             {
                 foreach (FrameworkElement c in AllChildren.OfType<FrameworkElement>().ToList())

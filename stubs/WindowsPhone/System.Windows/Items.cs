@@ -1,4 +1,4 @@
-// Stand-in for Silverlight's item controls: one container per item (from Items or ItemsSource), selection, no virtualization.
+// Stand-in for Silverlight's item controls: one container per item (from Items or ItemsSource; made while the control is loaded, as layout makes them), selection, no virtualization.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -80,6 +80,10 @@ namespace System.Windows.Controls
                 itemTemplate = value;
                 for (int i = 0; i < containers.Count; i++)
                 {
+                    if (containers[i] == null)
+                    {
+                        continue;
+                    }
                     containers[i].SetParent(null);
                     containers[i] = Container(Items[i]);
                 }
@@ -159,21 +163,30 @@ namespace System.Windows.Controls
             return c;
         }
 
+        // A UIElement item is a child at once; a data item gets its container once the control is loaded.
         internal virtual void Inserted(int index, object item)
         {
-            containers.Insert(index, Container(item));
+            containers.Insert(index, item is UIElement || IsLoaded ? Container(item) : null);
+        }
+
+        internal override void OnLoading()
+        {
+            for (int i = 0; i < containers.Count; i++)
+            {
+                containers[i] = containers[i] ?? Container(Items[i]);
+            }
         }
 
         internal virtual void Removed(int index, object item)
         {
             UIElement c = containers[index];
             containers.RemoveAt(index);
-            c.SetParent(null);
+            c?.SetParent(null);
         }
 
         protected internal override IEnumerable<DependencyObject> LogicalChildren
         {
-            get { return containers; }
+            get { return containers.Where(c => c != null); }
         }
     }
 

@@ -71,7 +71,7 @@ namespace System.Windows.Controls.Primitives
 
     public abstract class RangeBase : Control
     {
-        private double minimum, maximum = 1, value;
+        private double minimum, maximum = 1, value, requested;
 
         public double SmallChange { get; set; } = 0.1;
         public double LargeChange { get; set; } = 1;
@@ -83,7 +83,7 @@ namespace System.Windows.Controls.Primitives
             {
                 minimum = value;
                 maximum = Math.Max(maximum, value);
-                Value = this.value;
+                Coerce();
             }
         }
 
@@ -93,22 +93,28 @@ namespace System.Windows.Controls.Primitives
             set
             {
                 maximum = Math.Max(minimum, value);
-                Value = this.value;
+                Coerce();
             }
         }
 
-        // Clamped to Minimum..Maximum; a change raises ValueChanged.
+        // Clamped to Minimum..Maximum; the value asked for is kept and comes back when the range widens, as in Silverlight; a change raises ValueChanged.
         public double Value
         {
             get { return value; }
             set
             {
-                double old = this.value;
-                this.value = Math.Max(minimum, Math.Min(maximum, value));
-                if (old != this.value)
-                {
-                    ValueChanged?.Invoke(this, new RoutedPropertyChangedEventArgs<double>(old, this.value) { OriginalSource = this });
-                }
+                requested = value;
+                Coerce();
+            }
+        }
+
+        private void Coerce()
+        {
+            double old = value;
+            value = Math.Max(minimum, Math.Min(maximum, requested));
+            if (old != value)
+            {
+                ValueChanged?.Invoke(this, new RoutedPropertyChangedEventArgs<double>(old, value) { OriginalSource = this });
             }
         }
 
