@@ -1150,7 +1150,7 @@ namespace ImageMap
                     // Without an address the label shows the coordinates in the user's chosen
                     // format.
                     GPSCalculator.GPSLocation location = new GPSCalculator.GPSLocation(_newLocationPin.Location.Latitude, (GPSCalculator.GPSLocation.EntryType)ApplicationSettings.Instance.Settings.Format, _newLocationPin.Location.Longitude, (GPSCalculator.GPSLocation.EntryType)ApplicationSettings.Instance.Settings.Format);
-                    _newLocationPin.Content = AppResources.NewLocationAt + " " + location.Latitude.ToString() + ", " + location.Longitude.ToString();
+                    _newLocationPin.Content = string.Format(System.Globalization.CultureInfo.CurrentCulture, AppResources.NewLocationAt, location.Latitude.ToString() + ", " + location.Longitude.ToString());
                 }
             }
             catch (Exception ex)

@@ -56,6 +56,7 @@ namespace ImageMap
                 EmailComposeTask email = new EmailComposeTask();
                 email.To = "support@mail.example";
                 email.Subject = App.VersionString + " auto-generated problem report";
+                email.Body = contents;
                 email.Show();
             }
             return contents != null;
