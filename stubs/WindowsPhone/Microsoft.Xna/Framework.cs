@@ -4,6 +4,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MetadataExtractor;
+using Directory = System.IO.Directory;
+using MetadataExtractor.Formats.Exif;
+using MetadataExtractor.Formats.Jpeg;
 
 namespace Microsoft.Xna.Framework
 {
@@ -167,9 +171,24 @@ namespace Microsoft.Xna.Framework.Media
             return new MemoryStream(File.ReadAllBytes(path), false);
         }
 
+        // The phone keeps a small thumbnail; here it is the one the camera put in the EXIF block, else the picture.
         public Stream GetThumbnail()
         {
-            return GetImage();
+            byte[] data = File.ReadAllBytes(path);
+            try
+            {
+                ExifThumbnailDirectory exif = JpegMetadataReader.ReadMetadata(new MemoryStream(data, false)).OfType<ExifThumbnailDirectory>().FirstOrDefault();
+                int tiff = data.AsSpan().IndexOf("Exif\0\0"u8) + 6;
+                if (exif != null && tiff > 5 && exif.TryGetInt32(ExifThumbnailDirectory.TagThumbnailOffset, out int offset)
+                    && exif.TryGetInt32(ExifThumbnailDirectory.TagThumbnailLength, out int length) && length > 0 && tiff + offset + length <= data.Length)
+                {
+                    return new MemoryStream(data, tiff + offset, length, false);
+                }
+            }
+            catch (ImageProcessingException)
+            {
+            }
+            return new MemoryStream(data, false);
         }
     }
 }
