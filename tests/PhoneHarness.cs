@@ -19,7 +19,9 @@ namespace Tests
 
         static PhoneHarness()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("imagemap-store").FullName);
+            string store = Directory.CreateTempSubdirectory("imagemap-store").FullName;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", store);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(store, true);
         }
 
         // A fresh phone: empty isolated store, no settings in memory, the album "Camera Roll" in Root/pictures.
