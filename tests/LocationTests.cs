@@ -112,12 +112,15 @@ namespace Tests
             AssertChanged();
         }
 
+        GeoCoordinateWatcher watcher;
+        bool Running { get { return (bool)typeof(GeoCoordinateWatcher).GetField("started", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(watcher); } }
+
         // Clicks "here" and records what the page shows after each status the watcher reports.
         List<string> WatchStatuses()
         {
             var seen = new List<string>();
             ((Button)h.Phone.Find("GetCurrentLocationButton")).PerformClick();
-            var watcher = (GeoCoordinateWatcher)typeof(Exif).GetField("localWatcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h.Phone.Page);
+            watcher = (GeoCoordinateWatcher)typeof(Exif).GetField("localWatcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h.Phone.Page);
             watcher.StatusChanged += (s, e) => Deployment.Current.Dispatcher.BeginInvoke(() => seen.Add(e.Status + ": " + Status()));
             h.Phone.Pump();
             return seen;
@@ -135,6 +138,13 @@ namespace Tests
             GeoCoordinateWatcher.HostLocation = new GeoCoordinate(-33.8568, 151.2153);
             Assert.Equal(new[] { "Initializing: " + AppResources.GPSInit, "Ready: " + AppResources.TapToSetNewLocation }, WatchStatuses());
             Assert.Equal((-33.8568, 151.2153, AppResources.NewLocatioNear + " Sydney Opera House"), Pin());
+            // The GPS runs only until the position is taken, or until the page is left.
+            Assert.False(Running);
+            GeoCoordinateWatcher.HostLocation = null;
+            WatchStatuses();
+            Assert.True(Running);
+            h.Run("back");
+            Assert.False(Running);
         }
     }
 }

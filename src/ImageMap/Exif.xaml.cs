@@ -332,6 +332,8 @@ namespace ImageMap
                                                 MovePin(true);
                                                 SearchStatus.Text = AppResources.TapToSetNewLocation;
                                                 GetCurrentLocationButton.IsEnabled = true;
+                                                // A one-off search: the position is taken, so the GPS stops.
+                                                watcher.Stop();
                                             });
                                             break;
 
@@ -434,6 +436,13 @@ namespace ImageMap
             if (e.NavigationMode != NavigationMode.Back)
             {
                 ApplicationSettings.Instance.SaveInMemory();
+            }
+            else if (localWatcher != null)
+            {
+                // Going back leaves this page for good, so a search still running stops with it.
+                localWatcher.Stop();
+                localWatcher.Dispose();
+                localWatcher = null;
             }
         }
 
