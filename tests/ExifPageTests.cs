@@ -114,9 +114,10 @@ namespace Tests
             byte[] b = File.ReadAllBytes(Fixture("gps_north_east.jpg"));
             int i = System.Text.Encoding.ASCII.GetString(b).IndexOf("Exif\0\0") + 6;
             b[i] = b[i + 1] = (byte)'X'; // a damaged TIFF header
-            File.WriteAllBytes(Path.Combine(h.Root, "bad.jpg"), b);
+            string bad = Path.Combine(h.Root, "bad.jpg");
+            File.WriteAllBytes(bad, b);
             h.Start();
-            string screen = Pick(Path.Combine(h.Root, "bad.jpg"));
+            string screen = Pick(bad);
             Assert.Contains(Box(R.Error, R.FailedToReadExif), screen);
             Assert.Equal("Collapsed Visible", Find<Pivot>("Pivot").Visibility + " " + Find<FrameworkElement>("NoInfo").Visibility);
             var vm = App.ViewModel;
@@ -124,6 +125,11 @@ namespace Tests
             Assert.All(vm.Location.Concat(vm.Description), r => Assert.Equal(R.NA, r.Value));
             Assert.Contains("TextBlock \"N/A\"", screen);
             Assert.Contains("appbar 2: Save (disabled)", screen);
+            // Back from the chooser, the phone may hand the picture to a new page before that page has loaded.
+            var page = new Exif();
+            page.OpenPhoto(File.OpenRead(bad), "bad");
+            page.RaiseLoaded();
+            Assert.Equal(Visibility.Visible, ((FrameworkElement)page.FindName("NoInfo")).Visibility);
         }
 
         [Fact]

@@ -559,7 +559,11 @@ namespace ImageMap
                         {
                             AddAdControl();
                             DisplayCamera();
-                            UpdateRuntimeData();
+                            // A picture without valid EXIF has no pending edits to reformat.
+                            if (_jpeg.IsValid)
+                            {
+                                UpdateRuntimeData();
+                            }
                         }
                         StopProgress();
                         loaded = true;
