@@ -278,8 +278,9 @@ namespace ImageMap
                 {
                     if (SaveButton.IsEnabled)
                     {
-                        // Disabled before any work. It is re-enabled on a name clash here and on
-                        // an exception through EnableNavigationAndSopProgress.
+                        // Disabled before any work. It is re-enabled on a name clash here, and
+                        // on an exception or when no picture comes back through
+                        // EnableNavigationAndSopProgress.
                         SaveButton.IsEnabled = false;
 
                         // The second SaveFile argument is false for Camera Roll and true for Saved
@@ -304,6 +305,10 @@ namespace ImageMap
                                 {
                                     this.Close();
                                     ExifPage.NavigateToNewPicture(pic);
+                                }
+                                else
+                                {
+                                    EnableNavigationAndSopProgress();
                                 }
                             }
                             catch (Exception ex)
@@ -331,6 +336,10 @@ namespace ImageMap
                                 {
                                     this.Close();
                                     ExifPage.NavigateToNewPicture(pic);
+                                }
+                                else
+                                {
+                                    EnableNavigationAndSopProgress();
                                 }
                             }
                             catch (Exception ex)
