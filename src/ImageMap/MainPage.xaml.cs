@@ -965,7 +965,7 @@ namespace ImageMap
         private void Image_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
             ContextMenuPopup.IsOpen = false;//should never happen, but somehow...
-            NavigationService.Navigate(new Uri(String.Format(CultureInfo.InvariantCulture, "/Exif.xaml?imagename={0}", System.Net.HttpUtility.UrlEncode((sender as SelectImageItemViewModel).Tag)), UriKind.Relative));
+            NavigationService.Navigate(new Uri(String.Format(CultureInfo.InvariantCulture, "/Exif.xaml?imagename={0}", System.Net.HttpUtility.UrlEncode(((sender as FrameworkElement).DataContext as SelectImageItemViewModel).Tag)), UriKind.Relative));
         }
 
         protected override void OnBackKeyPress(CancelEventArgs e)
