@@ -255,7 +255,7 @@ namespace Tests
         [Fact]
         public void FormatBytesUsesTheLargestUnitBelowTheValue()
         {
-            Assert.Equal(new[] { "0 Bytes", "0 Bytes", "2 Bytes", "1024 Bytes", "1 KiB", "1.5 KiB", "1024 KiB", "5 MiB", "3 GiB" },
+            Assert.Equal(new[] { "0 Bytes", "1 Bytes", "2 Bytes", "1024 Bytes", "1 KiB", "1.5 KiB", "1024 KiB", "5 MiB", "3 GiB" },
                 new long[] { 0, 1, 2, 1024, 1025, 1536, 1 << 20, 5 << 20, 3L << 30 }.Select(VM.FormatBytes));
         }
 

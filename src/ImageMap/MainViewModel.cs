@@ -64,8 +64,9 @@ namespace ImageMap
             }
 
             // Reached only for 0 bytes, 1 byte or negative input, since anything above 1 was
-            // caught by the bytes step; a 1-byte file therefore also shows as "0 Bytes".
-            return "0 " + AppResources.Bytes;
+            // caught by the bytes step; the count is shown as it is, so a 1-byte file shows as
+            // "1 Bytes".
+            return bytes.ToString(CultureInfo.InvariantCulture) + " " + AppResources.Bytes;
         }
 
         /// <summary>
