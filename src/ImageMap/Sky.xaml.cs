@@ -550,6 +550,10 @@ namespace ImageMap
                             }
                             catch (Exception ex)
                             {
+                                if (stream != null)
+                                {
+                                    stream.Close();
+                                }
                                 EnableNavigationAndStopProgress();
                                 System.Windows.MessageBox.Show(ex.Message, AppResources.Error, MessageBoxButton.OK); 
                             }
