@@ -215,6 +215,12 @@ namespace ImageMap
 
 			image.Source = null;
 
+			// Going back leaves this page for good, so it stops handling touches.
+			if (e.NavigationMode == System.Windows.Navigation.NavigationMode.Back)
+			{
+				Touch.FrameReported -= Touch_FrameReported;
+			}
+
 			base.OnNavigatedFrom(e);
 		}
 
