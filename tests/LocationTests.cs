@@ -113,7 +113,7 @@ namespace Tests
         }
 
         GeoCoordinateWatcher watcher;
-        bool Running { get { return (bool)typeof(GeoCoordinateWatcher).GetField("started", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(watcher); } }
+        static bool Running(object watcher) { return (bool)typeof(GeoCoordinateWatcher).GetField("started", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(watcher); }
 
         // Clicks "here" and records what the page shows after each status the watcher reports.
         List<string> WatchStatuses()
@@ -139,12 +139,13 @@ namespace Tests
             Assert.Equal(new[] { "Initializing: " + AppResources.GPSInit, "Ready: " + AppResources.TapToSetNewLocation }, WatchStatuses());
             Assert.Equal((-33.8568, 151.2153, AppResources.NewLocatioNear + " Sydney Opera House"), Pin());
             // The GPS runs only until the position is taken, or until the page is left.
-            Assert.False(Running);
+            Assert.False(Running(watcher));
             GeoCoordinateWatcher.HostLocation = null;
             WatchStatuses();
-            Assert.True(Running);
+            object adWatcher = typeof(Exif).GetField("watcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h.Phone.Page);
+            Assert.True(Running(watcher) && Running(adWatcher));
             h.Run("back");
-            Assert.False(Running);
+            Assert.False(Running(watcher) || Running(adWatcher));
         }
     }
 }

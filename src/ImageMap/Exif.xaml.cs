@@ -437,12 +437,21 @@ namespace ImageMap
             {
                 ApplicationSettings.Instance.SaveInMemory();
             }
-            else if (localWatcher != null)
+            else
             {
-                // Going back leaves this page for good, so a search still running stops with it.
-                localWatcher.Stop();
-                localWatcher.Dispose();
-                localWatcher = null;
+                // Going back leaves this page for good, so its GPS watchers stop with it.
+                if (localWatcher != null)
+                {
+                    localWatcher.Stop();
+                    localWatcher.Dispose();
+                    localWatcher = null;
+                }
+                if (watcher != null)
+                {
+                    watcher.Stop();
+                    watcher.Dispose();
+                    watcher = null;
+                }
             }
         }
 
