@@ -94,7 +94,7 @@ namespace GPSCalculator
                 // For example, latitude -33.5 becomes "-33.5000°" with the format "#0.0000".
                 case GPSLocation.EntryType.DDDDDDD:
                     output = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}°",
-                        ((double)value).ToString(DegreeFormat + ".0000", CultureInfo.InvariantCulture));
+                        value.ToString(DegreeFormat + ".0000", CultureInfo.InvariantCulture));
                     break;
                 // For example, 12.5 becomes "N 12° 30.0000'". The direction comes from the sign,
                 // and the magnitude is used. The total minutes are rounded to the 4 printed
@@ -107,9 +107,8 @@ namespace GPSCalculator
 
                         output = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}{1}° {2}'",
                             s,
-                            ((double)intpart).ToString(((DegreeFormat == null) ? "" : DegreeFormat) +
-                                                          "", System.Globalization.CultureInfo.InvariantCulture),
-                            ((double)minutes).ToString("00.0000", System.Globalization.CultureInfo.InvariantCulture)
+                            intpart.ToString((DegreeFormat == null) ? "" : DegreeFormat, System.Globalization.CultureInfo.InvariantCulture),
+                            minutes.ToString("00.0000", System.Globalization.CultureInfo.InvariantCulture)
                             );
                         break;
                     }
@@ -126,10 +125,9 @@ namespace GPSCalculator
 
                         output = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}{1}° {2}' {3}\"",
                             s,
-                            ((double)intpart).ToString(((DegreeFormat == null) ? "" : DegreeFormat) +
-                                                          "", System.Globalization.CultureInfo.InvariantCulture),
-                            ((double)minutes).ToString("00", System.Globalization.CultureInfo.InvariantCulture),
-                            ((double)seconds).ToString("00.####", System.Globalization.CultureInfo.InvariantCulture)
+                            intpart.ToString((DegreeFormat == null) ? "" : DegreeFormat, System.Globalization.CultureInfo.InvariantCulture),
+                            minutes.ToString("00", System.Globalization.CultureInfo.InvariantCulture),
+                            seconds.ToString("00.####", System.Globalization.CultureInfo.InvariantCulture)
                             );
 
                         break;
@@ -373,7 +371,7 @@ namespace GPSCalculator
             @"^\ *(?<degrees>N\ *([0-8]?[0-9]|90)|S\ *([0-8]?[0-9]|90)|0|00)°?\ +(?<minutes>[0-5]?[0-9])'?\ +(?<seconds>(([0-5]?[0-9])((\.|,)\d*)?|60(\.|,)?))\""?\ *$",
             RegexOptions.IgnoreCase);
 
-        // dddms 
+        // dddmmmmmm 
         private static Regex latDDDMMMMMM = new Regex(
             @"^\ *(?<degrees>N\ *([0-8]?[0-9]|90)|S\ *([0-8]?[0-9]|90)|0|00)°?\ +(?<minutes>(([0-5]?[0-9])((\.|,)\d*)?|60(\.|,)?))'?\ *$",
             RegexOptions.IgnoreCase);
