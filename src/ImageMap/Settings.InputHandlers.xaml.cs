@@ -88,7 +88,7 @@ namespace ImageMap
 
         private void ResetDefaultView(object sender, RoutedEventArgs e)
         {
-            this.DefaultView.SelectedIndex = 0;
+            this.DefaultView.SelectedIndex = SettingsData.DefaultView;
         }
 
         private void NumberCheck(object sender, KeyEventArgs e)
