@@ -257,10 +257,8 @@ namespace ImageMap
         {
             if (GetCurrentLocationButton.IsEnabled)
             {
-                bool lockTaken = false;
-                try
+                lock (locationLocalSearchLockObject)
                 {
-                    System.Threading.Monitor.Enter(locationLocalSearchLockObject, ref lockTaken);
                     if (GetCurrentLocationButton.IsEnabled)
                     {
                         // The user's consent is asked once and stored in AllowGps before any
@@ -348,13 +346,6 @@ namespace ImageMap
                         }
                     }
                 }
-                finally
-                {
-                    if (lockTaken)
-                    {
-                        System.Threading.Monitor.Exit(locationLocalSearchLockObject);
-                    }
-                }
             }
         }
 
@@ -366,10 +357,8 @@ namespace ImageMap
         {
             if (watcher == null)
             {
-                bool lockTaken = false;
-                try
+                lock (locationSearchLockObject)
                 {
-                    System.Threading.Monitor.Enter(locationSearchLockObject, ref lockTaken);
                     if (watcher == null)
                     {
                         if ((Application.Current as App).IsAdSupported())
@@ -385,13 +374,6 @@ namespace ImageMap
                                 }
                             }
                         }
-                    }
-                }
-                finally
-                {
-                    if (lockTaken)
-                    {
-                        System.Threading.Monitor.Exit(locationSearchLockObject);
                     }
                 }
             }
@@ -520,10 +502,8 @@ namespace ImageMap
         {
             if (!loaded)
             {
-                bool lockTaken = false;
-                try
+                lock (loadedLock)
                 {
-                    System.Threading.Monitor.Enter(loadedLock, ref lockTaken);
                     if (!loaded)
                     {
                         if (_jpeg == null)
@@ -576,13 +556,6 @@ namespace ImageMap
                         }
                         StopProgress();
                         loaded = true;
-                    }
-                }
-                finally
-                {
-                    if (lockTaken)
-                    {
-                        System.Threading.Monitor.Exit(loadedLock);
                     }
                 }
             }
