@@ -569,7 +569,7 @@ namespace ImageMap
         {
             if (_jpegNew.Latitude.HasValue)
             {
-                GPSCalculator.Latitude lat_value = new GPSCalculator.Latitude((double)_jpegNew.Latitude.Value, (GPSCalculator.GPSLocation.EntryType)ApplicationSettings.Instance.Settings.Format);
+                GPSCalculator.Latitude lat_value = new GPSCalculator.Latitude(_jpegNew.Latitude.Value, (GPSCalculator.GPSLocation.EntryType)ApplicationSettings.Instance.Settings.Format);
                 for (int i = 0; i < App.ViewModel.Location.Count; i++)
                 {
                     if (App.ViewModel.Location[i].Key == MainViewModel.LatitudeKey)
@@ -580,7 +580,7 @@ namespace ImageMap
             }
             if (_jpegNew.Longitude.HasValue)
             {
-                GPSCalculator.Longitude lon_value = new GPSCalculator.Longitude((double)_jpegNew.Longitude.Value, (GPSCalculator.GPSLocation.EntryType)ApplicationSettings.Instance.Settings.Format);
+                GPSCalculator.Longitude lon_value = new GPSCalculator.Longitude(_jpegNew.Longitude.Value, (GPSCalculator.GPSLocation.EntryType)ApplicationSettings.Instance.Settings.Format);
                 for (int i = 0; i < App.ViewModel.Location.Count; i++)
                 {
                     if (App.ViewModel.Location[i].Key == MainViewModel.LongitudeKey)
@@ -650,7 +650,7 @@ namespace ImageMap
                         var location = new GeoCoordinate(latitude, longitude);
                         var pushpin = new Pushpin();
                         pushpin.Location = location;
-                        pushpin.Content = _jpeg.Name; ;
+                        pushpin.Content = _jpeg.Name;
                         exifMap.Children.Add(pushpin);
                         exifMap.SetView(location, 15);
                 }
@@ -1089,9 +1089,8 @@ namespace ImageMap
                 {
                     ClearMap();
                     Point point = e.GetPosition(exifMap);
-                    Point sizePoint = new Point(point.X, e.GetPosition(exifMap).Y);
 
-                    _newLocationPin.Location = exifMap.ViewportPointToLocation(sizePoint);
+                    _newLocationPin.Location = exifMap.ViewportPointToLocation(point);
 
                     UpdateLocation(_newLocationPin.Location.Latitude, _newLocationPin.Location.Longitude, 0);
                     MovePin(false);
@@ -1252,7 +1251,7 @@ namespace ImageMap
                                     if (_jpegNew.Longitude.HasValue)
                                     {
                                         ClearMap();
-                                        _newLocationPin.Location = new GeoCoordinate(lat_value.Degrees, (double)_jpegNew.Longitude.Value);
+                                        _newLocationPin.Location = new GeoCoordinate(lat_value.Degrees, _jpegNew.Longitude.Value);
                                         MovePin(true);
                                     }
                                     // changesMade reflects a difference from the file, not from
@@ -1299,7 +1298,7 @@ namespace ImageMap
                                     if (_jpegNew.Latitude.HasValue)
                                     {
                                         ClearMap();
-                                        _newLocationPin.Location = new GeoCoordinate((double)_jpegNew.Latitude.Value, lon_value.Degrees);
+                                        _newLocationPin.Location = new GeoCoordinate(_jpegNew.Latitude.Value, lon_value.Degrees);
                                         MovePin(true);
                                     }
                                     if (_jpeg.Exif.ExifLongitude != (float)lon_value.Degrees || !_jpeg.Exif.ExifLongitude.HasValue)
