@@ -666,8 +666,8 @@ namespace ImageMap
                                 gpsav = (jpeg.IsValid && Exif.IsValidLocation(jpeg));
                                 if (gpsav)
                                 {
-                                    location.Latitude = Exif.GetDecimal(jpeg.GpsLatitude, (jpeg.GpsLatitudeRef == ExifLib.ExifGpsLatitudeRef.South) ? true : false);
-                                    location.Longitude = Exif.GetDecimal(jpeg.GpsLongitude, (jpeg.GpsLongitudeRef == ExifLib.ExifGpsLongitudeRef.West) ? true : false);
+                                    location.Latitude = Exif.GetDecimal(jpeg.GpsLatitude, jpeg.GpsLatitudeRef == ExifLib.ExifGpsLatitudeRef.South);
+                                    location.Longitude = Exif.GetDecimal(jpeg.GpsLongitude, jpeg.GpsLongitudeRef == ExifLib.ExifGpsLongitudeRef.West);
                                 }
 
                                 dic[tag] = location;
@@ -710,15 +710,12 @@ namespace ImageMap
                                                 pushpin.Content = String.Format(CultureInfo.InvariantCulture, numberFormat, (++shownImage));
                                                 pushpin.Tag = image;
                                                 pushpin.Background = Resources["PhoneAccentBrush"] as SolidColorBrush;
-                                                Pushpin newPin = pushpin;
-                                                newPin.Tap += new EventHandler<System.Windows.Input.GestureEventArgs>(this.pictureTouched);
-                                                PositionOrigin positionOrigin = PositionOrigin.Center;
-                                                imageLayer.AddChild(newPin, location, positionOrigin);
+                                                pushpin.Tap += new EventHandler<System.Windows.Input.GestureEventArgs>(this.pictureTouched);
+                                                imageLayer.AddChild(pushpin, location, PositionOrigin.Center);
                                             }
                                             else
                                             {
-                                                PositionOrigin positionOrigin = PositionOrigin.Center;
-                                                imageLayer.AddChild(image, location, positionOrigin);
+                                                imageLayer.AddChild(image, location, PositionOrigin.Center);
                                             }
 
                                             pins.Add(location);
@@ -881,7 +878,7 @@ namespace ImageMap
 
                 foreach (Image temp in toSelect)
                 {
-                    SelectOne.Items.Add(new SelectImageItemViewModel() { Tag=(temp.Tag).ToString(), Img=temp.Source});
+                    SelectOne.Items.Add(new SelectImageItemViewModel() { Tag=temp.Tag.ToString(), Img=temp.Source});
                 }
 
                 ContextMenuPopup.IsOpen = true;
@@ -896,7 +893,7 @@ namespace ImageMap
                 }
                 else if (sender is Pushpin)
                 {
-                    NavigationService.Navigate(new Uri(String.Format(CultureInfo.InvariantCulture, "/Exif.xaml?imagename={0}", System.Net.HttpUtility.UrlEncode((string)((((Pushpin)(sender)).Tag) as Image).Tag)), UriKind.Relative));
+                    NavigationService.Navigate(new Uri(String.Format(CultureInfo.InvariantCulture, "/Exif.xaml?imagename={0}", System.Net.HttpUtility.UrlEncode((string)(((Pushpin)sender).Tag as Image).Tag)), UriKind.Relative));
                 }
             }
         }
@@ -1194,7 +1191,7 @@ namespace ImageMap
                 SliderMin.Text = String.Empty;
             }
 
-            SliderMax.Text = String.Format(CultureInfo.CurrentCulture, "-{0}", Slider.Maximum); ;
+            SliderMax.Text = String.Format(CultureInfo.CurrentCulture, "-{0}", Slider.Maximum);
 
             if (value != 0)
             {
