@@ -208,7 +208,7 @@ namespace ImageMap
 
         private void ChooseSkyDrivePicture(object sender, GestureEventArgs e)
         {
-            ((Sky)((Popup)SkyDrivePopup).Child).OpenForOpen();
+            ((Sky)SkyDrivePopup.Child).OpenForOpen();
         }
 
         private void DisableNavigationAndStartProgress()
@@ -232,7 +232,7 @@ namespace ImageMap
             SavedPictures.IsEnabled = true;
         }
 
-        private void EnableNavigationAndSopProgress()
+        private void EnableNavigationAndStopProgress()
         {
             EnableNavigation();
             ExifPage.StopProgress();
@@ -280,7 +280,7 @@ namespace ImageMap
                     {
                         // Disabled before any work. It is re-enabled on a name clash here, and
                         // on an exception or when no picture comes back through
-                        // EnableNavigationAndSopProgress.
+                        // EnableNavigationAndStopProgress.
                         SaveButton.IsEnabled = false;
 
                         // The second SaveFile argument is false for Camera Roll and true for Saved
@@ -308,7 +308,7 @@ namespace ImageMap
                                 }
                                 else
                                 {
-                                    EnableNavigationAndSopProgress();
+                                    EnableNavigationAndStopProgress();
                                 }
                             }
                             catch (Exception ex)
@@ -316,7 +316,7 @@ namespace ImageMap
                                 // On failure the controls are re-enabled and the progress
                                 // indicator is stopped before the message appears, so the user can
                                 // retry.
-                                EnableNavigationAndSopProgress();
+                                EnableNavigationAndStopProgress();
                                 MessageBox.Show(ex.Message, AppResources.Error, MessageBoxButton.OK);
                             }
                         }
@@ -339,12 +339,12 @@ namespace ImageMap
                                 }
                                 else
                                 {
-                                    EnableNavigationAndSopProgress();
+                                    EnableNavigationAndStopProgress();
                                 }
                             }
                             catch (Exception ex)
                             {
-                                EnableNavigationAndSopProgress();
+                                EnableNavigationAndStopProgress();
                                 // Same recovery as the Camera Roll branch.
                                 MessageBox.Show(ex.Message,AppResources.Error, MessageBoxButton.OK);
                             }
