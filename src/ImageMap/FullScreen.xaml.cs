@@ -228,9 +228,9 @@ namespace ImageMap
 		{
 			if (!isImageLoaded)
 			{
-				BitmapImage image1 = (BitmapImage)image.Source;
-				_imageSize.Width = (double)image1.PixelWidth;
-				_imageSize.Height = (double)image1.PixelHeight;
+				BitmapImage bitmap = (BitmapImage)image.Source;
+				_imageSize.Width = bitmap.PixelWidth;
+				_imageSize.Height = bitmap.PixelHeight;
 
 				State = ZoomState.FitWidth;
 
