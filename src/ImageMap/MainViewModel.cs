@@ -45,9 +45,9 @@ namespace ImageMap
         public static string FormatBytes(long bytes)
         {
             
-            string[] Suffix = new string[] { AppResources.GiB, AppResources.MiB, AppResources.KiB, AppResources.Bytes };
-            long i = (long)Math.Pow(1024, Suffix.Length - 1);
-            foreach (string SSuffix in Suffix)
+            string[] suffixes = new string[] { AppResources.GiB, AppResources.MiB, AppResources.KiB, AppResources.Bytes };
+            long i = (long)Math.Pow(1024, suffixes.Length - 1);
+            foreach (string suffix in suffixes)
             {
                 // Strictly greater, so a value of exactly 1024 falls through to the next unit and
                 // shows as "1024 Bytes" rather than "1 KiB".
@@ -56,7 +56,7 @@ namespace ImageMap
                     // The "##" pattern prints no leading zero, so a value under one unit after
                     // division cannot occur here, but a zero fraction is dropped entirely: 2048
                     // bytes gives "2 KiB".
-                    return String.Format(CultureInfo.InvariantCulture, "{0:##.##} {1}", decimal.Divide(bytes, i), SSuffix);
+                    return String.Format(CultureInfo.InvariantCulture, "{0:##.##} {1}", decimal.Divide(bytes, i), suffix);
                 }
                 // After the bytes step i becomes 0, but the loop ends there, so no division by
                 // zero happens.
