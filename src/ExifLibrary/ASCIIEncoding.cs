@@ -82,7 +82,7 @@ namespace ExifLibrary
                 byte b = bytes[i];
                 // A byte can never exceed 0xFF, so every byte maps straight to the char with the
                 // same code.
-                val.Append(b > max ? (char)'?' : (char)b);
+                val.Append(b > max ? '?' : (char)b);
             }
 
             return val.ToString();

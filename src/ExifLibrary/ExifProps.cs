@@ -417,9 +417,9 @@ namespace ExifLibrary
 				{
 					// Both tags are removed together, so no reference is left without a value.
 					if (_exif.Properties.ContainsKey(ExifTag.GPSAltitudeRef))
-						(_exif.Properties).Remove(ExifTag.GPSAltitudeRef);
+						_exif.Properties.Remove(ExifTag.GPSAltitudeRef);
 					if (_exif.Properties.ContainsKey(ExifTag.GPSAltitude))
-						(_exif.Properties).Remove(ExifTag.GPSAltitude);
+						_exif.Properties.Remove(ExifTag.GPSAltitude);
 				}
 				else
 				{
@@ -453,9 +453,9 @@ namespace ExifLibrary
 				if (value == null)
 				{
 					if (_exif.Properties.ContainsKey(ExifTag.GPSLatitudeRef))
-						(_exif.Properties).Remove(ExifTag.GPSLatitudeRef);
+						_exif.Properties.Remove(ExifTag.GPSLatitudeRef);
 					if (_exif.Properties.ContainsKey(ExifTag.GPSLatitude))
-						(_exif.Properties).Remove(ExifTag.GPSLatitude);
+						_exif.Properties.Remove(ExifTag.GPSLatitude);
 				}
 				else
 				{
@@ -495,9 +495,9 @@ namespace ExifLibrary
 				if (value == null)
 				{
 					if (_exif.Properties.ContainsKey(ExifTag.GPSLongitudeRef))
-						(_exif.Properties).Remove(ExifTag.GPSLongitudeRef);
+						_exif.Properties.Remove(ExifTag.GPSLongitudeRef);
 					if (_exif.Properties.ContainsKey(ExifTag.GPSLongitude))
-						(_exif.Properties).Remove(ExifTag.GPSLongitude);
+						_exif.Properties.Remove(ExifTag.GPSLongitude);
 				}
 				else
 				{
@@ -538,7 +538,7 @@ namespace ExifLibrary
 				if (value != null)
 					_exif.Properties[ExifTag.ImageDescription] = new ExifEncodedString(ExifTag.ImageDescription, value, GetEncoding(value));
 				else if (_exif.Properties.ContainsKey(ExifTag.ImageDescription))
-					(_exif.Properties).Remove(ExifTag.ImageDescription);
+					_exif.Properties.Remove(ExifTag.ImageDescription);
 			}
 		}
 
@@ -581,7 +581,7 @@ namespace ExifLibrary
 				if (value != null)
 					_exif.Properties[ExifTag.Software] = new ExifEncodedString(ExifTag.Software, value, GetEncoding(value));
 				else if (_exif.Properties.ContainsKey(ExifTag.Software))
-					(_exif.Properties).Remove(ExifTag.Software);
+					_exif.Properties.Remove(ExifTag.Software);
 			}
 		}
 
@@ -599,7 +599,7 @@ namespace ExifLibrary
 				if (value != null)
 					_exif.Properties[ExifTag.Artist] = new ExifEncodedString(ExifTag.Artist, value, GetEncoding(value));
 				else if (_exif.Properties.ContainsKey(ExifTag.Artist))
-					(_exif.Properties).Remove(ExifTag.Artist);
+					_exif.Properties.Remove(ExifTag.Artist);
 			}
 		}
 
@@ -617,7 +617,7 @@ namespace ExifLibrary
 				if (value != null)
 					_exif.Properties[ExifTag.Copyright] = new ExifEncodedString(ExifTag.Copyright, value, GetEncoding(value));
 				else if (_exif.Properties.ContainsKey(ExifTag.Copyright))
-					(_exif.Properties).Remove(ExifTag.Copyright);
+					_exif.Properties.Remove(ExifTag.Copyright);
 			}
 		}
 
@@ -635,7 +635,7 @@ namespace ExifLibrary
 				if (value != null)
 					_exif.Properties[ExifTag.UserComment] = new ExifEncodedString(ExifTag.UserComment, value, GetEncoding(value));
 				else if (_exif.Properties.ContainsKey(ExifTag.UserComment))
-					(_exif.Properties).Remove(ExifTag.UserComment);
+					_exif.Properties.Remove(ExifTag.UserComment);
 			}
 		}
 
