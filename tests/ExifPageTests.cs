@@ -15,7 +15,7 @@ using VM = ImageMap.MainViewModel;
 
 namespace Tests
 {
-    // J3, J5–J9: the EXIF page opened from the map or the picker, edited, saved, shown full screen.
+    // The EXIF page opened from the map or the picker, edited, saved, shown full screen.
     public class ExifPageTests : IDisposable
     {
         readonly PhoneHarness h = new PhoneHarness();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J11 about page, J12 start prompts, crash report and what survives a restart.
+    // The about page, the start prompts, crash report and what survives a restart.
     public class LifecycleTests : IDisposable
     {
         readonly PhoneHarness h = new PhoneHarness();

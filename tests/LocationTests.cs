@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J6 location on the EXIF page: tap the map, search a place, the current GPS position; J7 saves it.
+    // Location on the EXIF page: tap the map, search a place, the current GPS position; saving writes it.
     public class LocationTests : IDisposable
     {
         readonly PhoneHarness h = new PhoneHarness();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J1: the photo map as the phone starts it.
+    // The photo map as the phone starts it.
     public class MapTests : IDisposable
     {
         readonly PhoneHarness h = new PhoneHarness();

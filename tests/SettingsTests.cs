@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J2 filter, J4 map controls, J10 settings (J11 about, J12 lifecycle: LifecycleTests).
+    // The filter, the map controls and the settings page (the about page and the start: LifecycleTests).
     public class SettingsTests : IDisposable
     {
         readonly PhoneHarness h = new PhoneHarness();

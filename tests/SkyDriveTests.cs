@@ -12,7 +12,7 @@ using static ImageMap.Sky.ContentType;
 
 namespace Tests
 {
-    // J7/J8 SkyDrive: the drive reached from the Exif page's picker (SelectPicture → Sky), on a drive folder made per test.
+    // SkyDrive: the drive reached from the Exif page's picker (SelectPicture → Sky), on a drive folder made per test.
     public class SkyDriveTests : IDisposable
     {
         readonly PhoneHarness h = new PhoneHarness();
